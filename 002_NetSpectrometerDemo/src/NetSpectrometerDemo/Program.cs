@@ -11,7 +11,7 @@ namespace NetSpectrometerDemo
         static void Main(string[] args)
         {
             byte[] deviceTypeName = System.Text.Encoding.UTF8.GetBytes("OH7020");
-            byte[] ipAddr = System.Text.Encoding.UTF8.GetBytes("203.0.113.30");
+            byte[] ipAddr = System.Text.Encoding.UTF8.GetBytes(args.Length > 0 ? args[0] : "203.0.113.30");
             uint port = 8888;
 
             // Only the first byte of each array is passed by ref, so the native side gets a
