@@ -323,8 +323,8 @@ int seasdk_get_high_speed_measure_spectrum(int index, int32_t *error_code, HighS
     uint64_t period = (uint64_t)d->integration_us + READOUT_US;
     uint64_t due = (now_us() - d->start_us) / period;
     uint64_t count = due - d->frames_made > MAX_FRAMES ? MAX_FRAMES : due - d->frames_made;
-    d->frames = calloc(count ? count : 1, sizeof *d->frames);
-    d->frame_bufs = malloc((count ? count : 1) * PIXELS * sizeof *d->frame_bufs);
+    d->frames = calloc(count, sizeof *d->frames);
+    d->frame_bufs = malloc(count * PIXELS * sizeof *d->frame_bufs);
     ideal_spectrum(d, ideal);
     for (uint64_t k = 0; k < count; k++) {
         uint64_t frame = due - count + k;
