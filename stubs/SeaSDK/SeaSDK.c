@@ -62,18 +62,24 @@ static int fail(int32_t *error_code, int code)
     return -code;
 }
 
-static Device *open_device(int64_t index, int32_t *error_code)
+static Device *find_device(int64_t index, int32_t *error_code)
 {
     if (index < 0 || index >= SLOTS || !devices[index].present) {
         fail(error_code, ERR_NO_DEVICE);
         return NULL;
     }
-    if (!devices[index].open) {
+    *error_code = 0;
+    return &devices[index];
+}
+
+static Device *open_device(int64_t index, int32_t *error_code)
+{
+    Device *d = find_device(index, error_code);
+    if (d && !d->open) {
         fail(error_code, ERR_NOT_OPEN);
         return NULL;
     }
-    *error_code = 0;
-    return &devices[index];
+    return d;
 }
 
 static uint64_t now_us(void)
@@ -107,12 +113,17 @@ static double scan(double ideal)
     return v < 0.0 ? 0.0 : v > 65535.0 ? 65535.0 : v;
 }
 
-static void stop_measure(Device *d)
+static void free_frames(Device *d)
 {
     free(d->frames);
     free(d->frame_bufs);
     d->frames = NULL;
     d->frame_bufs = NULL;
+}
+
+static void stop_measure(Device *d)
+{
+    free_frames(d);
     d->measuring = 0;
 }
 
@@ -180,12 +191,12 @@ int seasdk_add_TCPIPv4_device(const unsigned char *device_type_name, const unsig
 
 int seasdk_open_spectrometer(int index, int32_t *error_code)
 {
-    if (index < 0 || index >= SLOTS || !devices[index].present)
-        return fail(error_code, ERR_NO_DEVICE);
-    if (devices[index].network && devices[index].ip[0] != 127)
+    Device *d = find_device(index, error_code);
+    if (!d)
+        return -*error_code;
+    if (d->network && d->ip[0] != 127)
         return fail(error_code, ERR_UNREACHABLE);
-    devices[index].open = 1;
-    *error_code = 0;
+    d->open = 1;
     return 0;
 }
 
@@ -318,11 +329,12 @@ int seasdk_get_high_speed_measure_spectrum(int index, int32_t *error_code, HighS
         return -*error_code;
     if (!d->measuring)
         return fail(error_code, ERR_NOT_MEASURING);
-    free(d->frames);
-    free(d->frame_bufs);
+    free_frames(d);
     uint64_t period = (uint64_t)d->integration_us + READOUT_US;
     uint64_t due = (now_us() - d->start_us) / period;
-    uint64_t count = due - d->frames_made > MAX_FRAMES ? MAX_FRAMES : due - d->frames_made;
+    uint64_t count = due - d->frames_made;
+    if (count > MAX_FRAMES)
+        count = MAX_FRAMES;
     d->frames = calloc(count, sizeof *d->frames);
     d->frame_bufs = malloc(count * PIXELS * sizeof *d->frame_bufs);
     ideal_spectrum(d, ideal);
