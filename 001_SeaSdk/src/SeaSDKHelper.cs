@@ -173,8 +173,7 @@ namespace SeaSdk
             // The first element is passed by ref so the native side writes into the whole pinned
             // 100-byte array.
             seasdk_get_model(Index, ref last_err, ref model_name[0], 100);
-            string resul = convertToString(model_name);
-            return resul;
+            return convertToString(model_name);
         }
 
         public string getSerialNumber(int Index)
@@ -182,8 +181,7 @@ namespace SeaSdk
             Trace.Write("LOG: getSerialNumber\n");
             byte[] serial_number = new byte[100];
             seasdk_get_serial_number(Index, ref last_err, ref serial_number[0], 100);
-            string result = convertToString(serial_number);
-            return result;
+            return convertToString(serial_number);
         }
 
         public double[] getWavelengths(int Index)
@@ -192,7 +190,7 @@ namespace SeaSdk
             double[] ret = new double[4096];
             // The returned count is not used; the length comes from counting nonzero entries
             // below.
-            int pixs = seasdk_get_wavelengths(Index, ref last_err, ref ret[0], 4096);
+            seasdk_get_wavelengths(Index, ref last_err, ref ret[0], 4096);
 
             int len = 0;
             // Nonzero entries are counted anywhere in the buffer, but the copy below takes the
@@ -217,9 +215,7 @@ namespace SeaSdk
             double[] buffer = new double[4096];
             // The return value is treated as the pixel count and used directly as the array
             // length, so a negative value makes the allocation throw.
-            int ret = seasdk_get_formatted_spectrum(Index, ref last_err, ref buffer[0], 4096);
-
-            int len = ret;
+            int len = seasdk_get_formatted_spectrum(Index, ref last_err, ref buffer[0], 4096);
 
             double[] result = new double[len];
             for (int i = 0; i < len; ++i)
