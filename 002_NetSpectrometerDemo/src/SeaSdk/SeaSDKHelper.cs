@@ -105,9 +105,7 @@ namespace SeaSdk
             Trace.Write("LOG: getName\n");
             Byte[] buffer = new Byte[100];
             seasdk_get_model(Index, ref last_err, ref buffer[0], 100);
-            string s = convertToString(buffer);
-
-            return s;
+            return convertToString(buffer);
         }
 
         public string getSerialNumber(int Index)
@@ -115,8 +113,7 @@ namespace SeaSdk
             Trace.Write("LOG: getSerialNumber\n");
             Byte[] buffer = new Byte[100];
             seasdk_get_serial_number(Index, ref last_err, ref buffer[0], 100);
-            string s = convertToString(buffer);
-            return s;
+            return convertToString(buffer);
         }
 
         /// <summary>
@@ -128,7 +125,7 @@ namespace SeaSdk
         {
             Trace.Write("LOG: getWavelengths\n");
             double[] wavelengths = new double[4096];
-            int size = seasdk_get_wavelengths(Index, ref last_err, ref wavelengths[0], 4096);
+            seasdk_get_wavelengths(Index, ref last_err, ref wavelengths[0], 4096);
             int len = 0;
             for (int i = 0; i < 4096; i++)
             {
@@ -151,8 +148,7 @@ namespace SeaSdk
         {
             Trace.Write("LOG: getSpectrum\n");
             double[] formatted_spectrum = new double[4096];
-            int size = seasdk_get_formatted_spectrum(Index, ref last_err, ref formatted_spectrum[0], 4096);
-            int len = (int)size;
+            int len = seasdk_get_formatted_spectrum(Index, ref last_err, ref formatted_spectrum[0], 4096);
             double[] valid_spectrum = new double[len];
             for (int i = 0; i < len; i++)
             {
@@ -166,7 +162,7 @@ namespace SeaSdk
             // The long result is narrowed to int before widening back, so values outside the int
             // range wrap.
             long get_min_it = (int)seasdk_get_min_integration_time_microsec(Index, ref last_err);
-            Trace.Write(@"LOG: getIntegrationTime" + "\n");
+            Trace.Write("LOG: getIntegrationTime\n");
             return get_min_it;
         }
 
@@ -174,7 +170,7 @@ namespace SeaSdk
         {
             // Fixed value in microseconds, not read from the device: 65535000 µs is 65535 ms.
             long get_max_it = 65535000;
-            Trace.Write(@"LOG: getIntegrationTime" + "\n");
+            Trace.Write("LOG: getIntegrationTime\n");
             return get_max_it;
         }
         /// <summary>
@@ -194,7 +190,7 @@ namespace SeaSdk
         /// <param name="IntegrationTime">积分时间 单位-微秒</param>
         public void setIntegrationTime(int Index, long IntegrationTime)
         {
-            Trace.Write(@"LOG: setIntegrationTime" + "\n");
+            Trace.Write("LOG: setIntegrationTime\n");
             // Narrowed to int although the native parameter is long, so times above int.MaxValue
             // wrap.
             seasdk_set_integration_time_microsec(Index, ref last_err, (int)IntegrationTime);
@@ -210,7 +206,7 @@ namespace SeaSdk
             // The native call returns 0 on success; this maps it to a count of 1, and anything
             // else to 0.
             int err = seasdk_open_spectrometer(Index, ref last_err);
-            if (err == (int)0)
+            if (err == 0)
                 cnt++;
             return cnt;
         }
